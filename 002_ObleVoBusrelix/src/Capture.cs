@@ -61,11 +61,10 @@ public static class Capture
                 int page = Split(prior.Raw).Count;
                 var offset = prior.Records.Count;
                 var appended = next.Records.Select((r, i) => r with { Index = offset + i + 1, Key = $"p{page}:{r.Key}" });
-                byId[next.Key] = prior with { Records = prior.Records.Concat(appended).ToArray(), MoreRecords = next.MoreRecords,
-                    Warnings = prior.Warnings.Concat(next.Warnings).Distinct().ToArray() };
                 // The merged raw bytes must contain every page, or the next page number would be
                 // wrong.
-                byId[next.Key].Raw = [.. prior.Raw, .. next.Raw];
+                byId[next.Key] = prior with { Records = prior.Records.Concat(appended).ToArray(), MoreRecords = next.MoreRecords,
+                    Warnings = prior.Warnings.Concat(next.Warnings).Distinct().ToArray(), Raw = [.. prior.Raw, .. next.Raw] };
             }
             else byId[next.Key] = next;
         }

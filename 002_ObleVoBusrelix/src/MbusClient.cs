@@ -197,8 +197,11 @@ public sealed class MbusClient : IDisposable
                 var current = pending.Pop();
                 var ack = await Send(Frames.Short(0x40, 0xFD), ct);
                 var sw = Stopwatch.StartNew();
-                var candidate = current.Candidate();
+                var candidate = current;
                 var reply = await Send(Frames.Long(0x53, 0xFD, 0x52, candidate.Bytes), ct);
+                // A selection is only acknowledged; the selected meter's data is then requested at
+                // 0xFD, as after Select.
+                if (reply.Kind == ReplyKind.Acknowledge) reply = await ReadReply(0xFD, ct);
                 if (reply.Kind == ReplyKind.Data)
                 {
                     try
@@ -211,8 +214,10 @@ public sealed class MbusClient : IDisposable
                     catch (Exception ex) when (ex is FormatException or NotSupportedException or InvalidOperationException or InvalidDataException)
                     { log?.Invoke($"Selection {candidate} · {ex.Message}"); progress?.Report(new(probes, result.Count, candidate.ToString(), ex.Message)); }
                 }
-                else if (reply.Kind == ReplyKind.Collision && current.TryNarrow(out var a, out var b)) {
-                    pending.Push(b); pending.Push(a);
+                else if (reply.Kind == ReplyKind.Collision) {
+                    // Children are pushed last first so they are probed in order, 0 first; a mask
+                    // with no wildcard left has none and is dropped.
+                    foreach (var child in current.Children().Reverse()) pending.Push(child);
                 }
                 progress?.Report(new(probes, result.Count, candidate.ToString()));
             }

@@ -21,4 +21,4 @@ public sealed record DiscoveredMeter(MeterReadout Data, int Baud, DateTimeOffset
 public sealed record ScanProgress(int Probes, int Found, string Target, string? Problem = null);
 
 /// <summary>Acknowledgement plus verified readback of a write.</summary>
-public sealed record WriteResult(bool Acknowledged, bool Verified, string Message, MeterReadout? Readback);
+public sealed record WriteResult(bool Acknowledged, bool Verified, string Message, MeterReadout? Readback = null);
