@@ -131,12 +131,16 @@ public sealed class LevelConverter : IDisposable
     {
         while (pending.Count > 0)
         {
-            int length = pending[0] == 0x10 ? 5 : pending[0] == 0x68 && pending.Count > 1 ? pending[1] + 6 : pending[0] == 0x68 ? int.MaxValue : 0;
-            if (length == int.MaxValue || (length > 0 && pending.Count < length)) return null;
-            if (length > 0 && pending[length - 1] == 0x16)
+            if (pending[0] is 0x10 or 0x68)
             {
-                var frame = pending.Take(length).ToArray(); pending.RemoveRange(0, length);
-                return frame;
+                if (pending[0] == 0x68 && pending.Count < 2) return null;
+                int length = pending[0] == 0x10 ? 5 : pending[1] + 6;
+                if (pending.Count < length) return null;
+                if (pending[length - 1] == 0x16)
+                {
+                    var frame = pending.Take(length).ToArray(); pending.RemoveRange(0, length);
+                    return frame;
+                }
             }
             pending.RemoveAt(0);
         }

@@ -8,8 +8,8 @@ namespace ObleVo.Updates;
 
 public static class UpdateText
 {
-    public static string Language { get; private set; } = "en";
-    public static void Set(string language) => Language = language;
+    static string language = "en";
+    public static void Set(string language) => UpdateText.language = language;
 }
 
 /// <param name="CanUpdate">The gate that says when an update may act.</param>
@@ -17,11 +17,10 @@ public sealed record UpdateProduct(string Id, string Name, string Version, strin
 
 public sealed class UpdateController
 {
-    public UpdateController(Window owner, UpdateProduct product) { Owner = owner; Product = product; }
-    public Window Owner { get; }
+    UpdateController(UpdateProduct product) => Product = product;
     public UpdateProduct Product { get; }
     /// <summary>With no update service there is never an update to show; in capture mode it would not look at all.</summary>
-    public static UpdateController Attach(Window owner, UpdateProduct product, bool capture) => new(owner, product);
+    public static UpdateController Attach(Window owner, UpdateProduct product, bool capture) => new(product);
 }
 
 public static class UpdateUiTest
