@@ -49,7 +49,7 @@ public static partial class Records
             {
                 // Plain-text unit after the VIFEs: a length byte, then ASCII sent last character first.
                 Need(d, p, 1); int length = d[p++]; Need(d, p, length);
-                custom = new string(d[p..(p + length)].Reverse().Select(x => (char)x).ToArray()); p += length;
+                custom = Text(d[p..(p + length)]); p += length;
             }
             var header = d[start..p];
             int field = dif & 0x0F, width = Length(field);
@@ -66,7 +66,7 @@ public static partial class Records
             {
                 if (!u.Known) { text = Convert.ToHexString(raw); note = "Unknown unit requires meter documentation"; }
                 else if (u.Special != null) text = Date(raw, big, u.Special == "datetime");
-                else if (field == 13) text = new string(raw.Reverse().Select(x => (char)x).ToArray());
+                else if (field == 13) text = Text(raw);
                 else if (field is 0 or 8) text = "";
                 else
                 {
@@ -94,6 +94,9 @@ public static partial class Records
         return new(frame.Address, id, id?.Id ?? "?", id?.ManufacturerCode ?? "?", id?.Medium ?? 0x0F, status, access,
             records, more, warnings, frame.Raw, true);
     }
+
+    /// <summary>ASCII sent last character first.</summary>
+    static string Text(byte[] b) => new(b.Reverse().Select(x => (char)x).ToArray());
 
     /// <summary>The header hex, with a count from the second time the same header appears.</summary>
     static string Key(Dictionary<string, int> keys, byte[] header)
