@@ -20,7 +20,9 @@ public sealed class Meter(byte primary, string id, params byte[][][] pages)
     internal bool Selected;
     int page; bool? lastFcb; byte access;
 
-    byte[] IdBytes => [.. Enumerable.Range(0, 4).Select(i => Convert.ToByte(Id.Substring(6 - 2 * i, 2), 16))];
+    /// <summary>ID in BCD, low pair first, then manufacturer low and high byte, version and medium.</summary>
+    byte[] Identity => [.. Enumerable.Range(0, 4).Select(i => Convert.ToByte(Id.Substring(6 - 2 * i, 2), 16)),
+        (byte)Manufacturer, (byte)(Manufacturer >> 8), Version, Medium];
 
     internal void Reset() { page = 0; lastFcb = null; }
 
@@ -31,14 +33,14 @@ public sealed class Meter(byte primary, string id, params byte[][][] pages)
         lastFcb = fcb;
         byte[] records = [.. Pages[page].SelectMany(r => r), .. page < Pages.Count - 1 ? new byte[] { 0x1F } : []];
         return LevelConverter.Long(0x08, address, 0x72,
-            [.. IdBytes, (byte)Manufacturer, (byte)(Manufacturer >> 8), Version, Medium, access++, 0, 0, 0, .. records]);
+            [.. Identity, access++, 0, 0, 0, .. records]);
     }
 
     /// <summary>ID nibbles match an F wildcard or themselves, the other bytes FF or themselves.</summary>
     internal bool Matches(byte[] mask, bool reversed)
     {
         if (reversed) mask = [mask[3], mask[2], mask[1], mask[0], mask[5], mask[4], mask[6], mask[7]];
-        byte[] own = [.. IdBytes, (byte)Manufacturer, (byte)(Manufacturer >> 8), Version, Medium];
+        var own = Identity;
         for (var i = 0; i < 4; i++)
             foreach (var shift in new[] { 0, 4 })
                 if (((mask[i] >> shift) & 15) != 15 && ((mask[i] >> shift) & 15) != ((own[i] >> shift) & 15)) return false;
