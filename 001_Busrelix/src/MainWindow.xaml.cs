@@ -76,8 +76,8 @@ public partial class MainWindow: Window
 		// or write is dropped, not queued.
 		poll.Tick += async (_, _) =>
 		{
-			if (!busy && client is not null && Selected is not null)
-				await Run(async ct => { UpdateMeter(await client.ReadAsync(Selected.Source, ct)); });
+			if (!busy && client is not null && Selected is { } target)
+				await Run(async ct => { UpdateMeter(await client.ReadAsync(target.Source, ct), target); });
 		};
 		Loaded += async (_, _) =>
 		{
@@ -293,13 +293,13 @@ public partial class MainWindow: Window
 		});
 	}
 	/// <summary>
-	/// Replaces the selected row in place and keeps its grid position. Without a selection, it goes
-	/// through Add, which matches by Key.
+	/// Replaces the row that was read or written in place, and keeps it and the selection at their
+	/// grid positions. Without that row, it goes through Add, which matches by Key.
 	/// </summary>
-	void UpdateMeter(DiscoveredMeter meter)
+	void UpdateMeter(DiscoveredMeter meter, MeterRow old)
 	{
-		MeterRow? old = Selected; int index = old is null ? -1 : meters.IndexOf(old);
-		if (index >= 0) { meters[index] = new(meter); MetersGrid.SelectedIndex = index; }
+		int index = meters.IndexOf(old), selected = MetersGrid.SelectedIndex;
+		if (index >= 0) { meters[index] = new(meter); MetersGrid.SelectedIndex = selected; }
 		else Add(meter);
 		// Replacing the row's object does not reliably raise SelectionChanged, so the records pane
 		// is refreshed by hand.
@@ -342,7 +342,7 @@ public partial class MainWindow: Window
 	{ if (client is { } connected && Selected is { } target) await Run(async ct =>
 	{
 		DiscoveredMeter result = await connected.ReadAsync(target.Source, ct);
-		UpdateMeter(result);
+		UpdateMeter(result, target);
 	}); }
 	void MeterSelection(object sender, SelectionChangedEventArgs e)
 	{
@@ -389,10 +389,10 @@ public partial class MainWindow: Window
 	/// The grid is refreshed only from a verified readback. An unverified result leaves the old
 	/// values and shows a warning.
 	/// </summary>
-	void Result(WriteResult result, int baud)
+	void Result(WriteResult result, MeterRow target)
 	{
 		if (result.Verified && result.Readback is not null)
-			UpdateMeter(new(result.Readback, baud, DateTimeOffset.UtcNow));
+			UpdateMeter(new(result.Readback, target.Baud, DateTimeOffset.UtcNow), target);
 		Status(L.T(result.Verified ? "WriteVerified" : "WriteNotVerified") + " · " + result.Message);
 		if (!result.Verified)
 			MessageBox.Show(this, L.T("WriteNotVerified") + "\n\n" + result.Message, "Busrelix", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -405,7 +405,7 @@ public partial class MainWindow: Window
 			// Primary addresses are limited to 1…250 here, while scans allow 0…250.
 			byte address = (byte)Integer(NewPrimaryBox, 1, 250);
 			if (Confirm($"{L.T("Primary")}: {target.Primary} → {address}\nDIF/VIF 01 7A"))
-				Result(await connected.ChangePrimaryAsync(target.Source, address, true, ct), target.Baud);
+				Result(await connected.ChangePrimaryAsync(target.Source, address, true, ct), target);
 		}, true);
 	}
 	async void ChangeSecondary(object sender, RoutedEventArgs e)
@@ -417,7 +417,7 @@ public partial class MainWindow: Window
 			// confirmation dialog appears.
 			string bcd = NewSecondaryBox.Text.Trim(); SecondaryAddress.Bcd(bcd);
 			if (Confirm($"ID: {target.Id} → {bcd}\nDIF/VIF 0C 79"))
-				Result(await connected.ChangeSecondaryIdAsync(target.Source, bcd, true, ct), target.Baud);
+				Result(await connected.ChangeSecondaryIdAsync(target.Source, bcd, true, ct), target);
 		}, true);
 	}
 	async void WriteRecord(object sender, RoutedEventArgs e)
@@ -430,7 +430,7 @@ public partial class MainWindow: Window
 			// encoding error stops the write.
 			byte[] telegram = Records.Encode(record, value); WritePreview.Text = Convert.ToHexString(telegram);
 			if (Confirm($"{L.T(record.Name)}: {record.Value} → {value} {record.Unit}\n{Convert.ToHexString(telegram)}"))
-				Result(await connected.WriteRecordAsync(target.Source, record, value, true, ct), target.Baud);
+				Result(await connected.WriteRecordAsync(target.Source, record, value, true, ct), target);
 		}, true);
 	}
 	void PollChanged(object sender, RoutedEventArgs e)
@@ -508,7 +508,7 @@ public partial class MainWindow: Window
 		{
 			// The active connection's settings are saved if there is one. Otherwise the form
 			// values are used, which may throw on invalid input.
-			var value = settings ?? Settings();
+			var value = client is not null ? settings! : Settings();
 			string? path = FileName(true, "JSON (*.json)|*.json", "Busrelix-connection.json");
 			if (path is not null)
 				File.WriteAllText(path, JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true }));
