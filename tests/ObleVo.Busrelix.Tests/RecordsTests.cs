@@ -1,7 +1,7 @@
 using ObleVo.Busrelix;
 using Xunit;
 
-namespace ObleVoBusrelix.Tests;
+namespace ObleVo.Busrelix.Tests;
 
 public class RecordsTests
 {

@@ -2,7 +2,7 @@ using System.Text.Json;
 using ObleVo.Busrelix;
 using Xunit;
 
-namespace ObleVoBusrelix.Tests;
+namespace ObleVo.Busrelix.Tests;
 
 /// <summary>The jobs that need no bus, through the calls that MainWindow makes.</summary>
 public class OfflineTests

@@ -3,7 +3,7 @@ using ObleVo.Busrelix;
 using Xunit;
 using Xunit.Abstractions;
 
-namespace ObleVoBusrelix.Tests;
+namespace ObleVo.Busrelix.Tests;
 
 /// <summary>The bus jobs through SerialBusTransport and MbusClient, against the level converter stand-in.</summary>
 public class BusTests(ITestOutputHelper output)
