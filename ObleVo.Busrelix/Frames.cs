@@ -58,7 +58,7 @@ public sealed record SecondaryAddress(string Id, ushort Manufacturer, byte Versi
     /// Layout is four BCD bytes with the lowest digit pair first, then the manufacturer low byte,
     /// high byte, version and medium, so "12345678" gives 78 56 34 12.
     /// </summary>
-    public byte[] Bytes { get { var bcd = Bcd(Id); var o = 0; var bytes = new byte[4 + bcd.Length]; bcd.CopyTo(bytes.AsSpan(o, bcd.Length)); o += bcd.Length; bytes[o++] = (byte)Manufacturer; bytes[o++] = (byte)(Manufacturer >> 8); bytes[o++] = Version; bytes[o] = Medium; return bytes; } }
+    public byte[] Bytes => [.. Bcd(Id), (byte)Manufacturer, (byte)(Manufacturer >> 8), Version, Medium];
     public static byte[] Bcd(string digits)
     {
         if (digits.Length != 8 || digits.Any(c => c is < '0' or > '9')) throw new FormatException("Identification must contain exactly eight decimal digits.");

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace ObleVo.Busrelix;
 
 public sealed class MbusClient : IDisposable
@@ -22,8 +20,7 @@ public sealed class MbusClient : IDisposable
     {
         ct.ThrowIfCancellationRequested();
         await Task.Delay(settings.GapMs, ct);
-        var reply = await bus.ExchangeAsync(frame, ct);
-        return reply;
+        return await bus.ExchangeAsync(frame, ct);
     }
 
     private async Task<BusReply> ReadReply(byte address, CancellationToken ct, bool fcb = true, int? retries = null)
@@ -195,10 +192,8 @@ public sealed class MbusClient : IDisposable
                 // not each speed.
                 if (++probes > maxProbes) throw new InvalidOperationException("Secondary scan limit reached.");
                 var current = pending.Pop();
-                var ack = await Send(Frames.Short(0x40, 0xFD), ct);
-                var sw = Stopwatch.StartNew();
-                var candidate = current;
-                var reply = await Send(Frames.Long(0x53, 0xFD, 0x52, candidate.Bytes), ct);
+                await Send(Frames.Short(0x40, 0xFD), ct);
+                var reply = await Send(Frames.Long(0x53, 0xFD, 0x52, current.Bytes), ct);
                 // A selection is only acknowledged; the selected meter's data is then requested at
                 // 0xFD, as after Select.
                 if (reply.Kind == ReplyKind.Acknowledge) reply = await ReadReply(0xFD, ct);
@@ -212,14 +207,14 @@ public sealed class MbusClient : IDisposable
                         if (result.TryAdd(discovered.Key, discovered)) found?.Invoke(discovered);
                     }
                     catch (Exception ex) when (ex is FormatException or NotSupportedException or InvalidOperationException or InvalidDataException)
-                    { log?.Invoke($"Selection {candidate} · {ex.Message}"); progress?.Report(new(probes, result.Count, candidate.ToString(), ex.Message)); }
+                    { log?.Invoke($"Selection {current} · {ex.Message}"); progress?.Report(new(probes, result.Count, current.ToString(), ex.Message)); }
                 }
                 else if (reply.Kind == ReplyKind.Collision) {
                     // Children are pushed last first so they are probed in order, 0 first; a mask
                     // with no wildcard left has none and is dropped.
                     foreach (var child in current.Children().Reverse()) pending.Push(child);
                 }
-                progress?.Report(new(probes, result.Count, candidate.ToString()));
+                progress?.Report(new(probes, result.Count, current.ToString()));
             }
           }
           return result.Values.ToArray();
@@ -233,7 +228,7 @@ public sealed class MbusClient : IDisposable
         if (speeds.Length == 0 || speeds.Any(x => !ConnectionSettings.BaudRates.Contains(x))) throw new ArgumentException("Invalid scan baud rates.");
         return speeds;
     }
-    private static void Identity(MeterReadout current, MeterReadout expected)
+    private static void CheckIdentity(MeterReadout current, MeterReadout expected)
     {
         // Byte 4 of the raw reply is treated as carrying the DFC busy flag (0x10). While it is
         // set, nothing is sent.
@@ -249,7 +244,7 @@ public sealed class MbusClient : IDisposable
         // is 0x76 or 0x77. Byte 6 is checked by its position in the concatenated pages, which is
         // the first page's bytes. The request goes only to the primary address or to 0xFD, which
         // reaches only a meter that is already selected.
-        var selected = address; var ack = await Send(Frames.Long(0x73, selected, target.Data.Raw.Length > 6 && target.Data.Raw[6] is 0x76 or 0x77 ? (byte)0x55 : (byte)0x51, payload), ct);
+        var ack = await Send(Frames.Long(0x73, address, target.Data.Raw.Length > 6 && target.Data.Raw[6] is 0x76 or 0x77 ? (byte)0x55 : (byte)0x51, payload), ct);
         if (ack.Kind != ReplyKind.Acknowledge) return new(false, false, "No exclusive acknowledgement. Inspect the meter before repeating a write.");
         try
         {
@@ -279,7 +274,7 @@ public sealed class MbusClient : IDisposable
             // one primary address.
             if ((await ReadReply(newAddress, ct)).Kind != ReplyKind.Silence)
                 throw new InvalidOperationException("The requested primary address is occupied or ambiguous.");
-            Identity(await ReadInternal(target, ct), target.Data);
+            CheckIdentity(await ReadInternal(target, ct), target.Data);
             // The payload [0x01, 0x7A, addr] is the write for the new primary address. The
             // readback resets the meter and reads it at the new address, so a meter that still
             // answers only at its old address fails verification.
@@ -315,7 +310,7 @@ public sealed class MbusClient : IDisposable
             // Here silence is the only good outcome. Any acknowledge or collision means some meter
             // already answers to the new identity, so the write stops before anything is sent.
             if (ack.Kind != ReplyKind.Silence) throw new InvalidOperationException("The requested secondary identity is already present or ambiguous.");
-            Identity(await ReadInternal(target, ct), target.Data);
+            CheckIdentity(await ReadInternal(target, ct), target.Data);
             var destination = target with { Data = target.Data with { Secondary = updated, Identity = newId } };
             return await WriteAndVerify(target, [0x0C, 0x79, ..id], c => ReadInternal(destination, c), r => r.Secondary == updated, ct);
         }
@@ -333,7 +328,7 @@ public sealed class MbusClient : IDisposable
         try
         {
             var current = await ReadInternal(target, ct);
-            Identity(current, target.Data);
+            CheckIdentity(current, target.Data);
             var match = current.Records.SingleOrDefault(r => r.Key == selected.Key) ?? throw new InvalidOperationException("Record layout changed. Read the meter again.");
             // The record must still match the values the user saw, byte for byte, before it is
             // overwritten.

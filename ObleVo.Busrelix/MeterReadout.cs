@@ -1,7 +1,3 @@
-using System.IO.Ports;
-using System.Management;
-using System.Runtime.InteropServices;
-
 namespace ObleVo.Busrelix;
 
 public sealed record MeterReadout(

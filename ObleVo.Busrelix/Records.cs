@@ -1,4 +1,3 @@
-using System.Collections.Immutable;
 using System.Globalization;
 using System.Buffers.Binary;
 
@@ -231,7 +230,7 @@ public static partial class Records
         {
             bool time = record.Encoding == "datetime";
             if (!DateTime.TryParseExact(value.Trim().Replace('T',' '),
-                time ? "yyyy-MM-dd HH:mm" : "yyyy-MM-dd", Inv, System.Globalization.DateTimeStyles.None, out var parsed) ||
+                time ? "yyyy-MM-dd HH:mm" : "yyyy-MM-dd", Inv, DateTimeStyles.None, out var parsed) ||
                 parsed.Year is < 2000 or > 2099)
                 throw new FormatException("Use an exact local meter date/time in 2000–2099: yyyy-MM-dd or yyyy-MM-dd HH:mm. No timezone conversion is applied.");
             var b = record.Data.ToArray(); if (record.BigEndian) Array.Reverse(b);

@@ -39,14 +39,14 @@ public sealed record SelectionMask(
         if (wildcard >= 0)
             for (var digit = '0'; digit <= '9'; digit++)
                 yield return this with { Id = Id[..wildcard] + digit + Id[(wildcard + 1)..] };
-        else for (var name = 0; name < 4; name++) {
-            var value = name switch { 0 => ManufacturerLow, 1 => ManufacturerHigh, 2 => Version, _ => Medium };
+        else for (var field = 0; field < 4; field++) {
+            var value = field switch { 0 => ManufacturerLow, 1 => ManufacturerHigh, 2 => Version, _ => Medium };
             if (value != 0xFF) continue;
             // Stops at 254 because 0xFF would reproduce the wildcard itself.
-            for (var digit = 0; digit < 255; digit++)
-                yield return name switch {
-                    0 => this with { ManufacturerLow = (byte)digit }, 1 => this with { ManufacturerHigh = (byte)digit },
-                    2 => this with { Version = (byte)digit }, _ => this with { Medium = (byte)digit } };
+            for (var candidate = 0; candidate < 255; candidate++)
+                yield return field switch {
+                    0 => this with { ManufacturerLow = (byte)candidate }, 1 => this with { ManufacturerHigh = (byte)candidate },
+                    2 => this with { Version = (byte)candidate }, _ => this with { Medium = (byte)candidate } };
             // Only the first wildcard byte is split; later wildcards stay for deeper steps.
             yield break;
         }
