@@ -341,8 +341,7 @@ public partial class MainWindow: Window
 	async void ReadSelected(object sender, RoutedEventArgs e)
 	{ if (client is { } connected && Selected is { } target) await Run(async ct =>
 	{
-		DiscoveredMeter result = await connected.ReadAsync(target.Source, ct);
-		UpdateMeter(result, target);
+		UpdateMeter(await connected.ReadAsync(target.Source, ct), target);
 	}); }
 	void MeterSelection(object sender, SelectionChangedEventArgs e)
 	{
@@ -459,9 +458,9 @@ public partial class MainWindow: Window
 		demo = true; offline = false; Clear();
 		// Two synthetic meters are built from generated telegrams and decoded through the normal
 		// parser, so demo rows look like real readouts.
-		foreach ((string id, byte medium, bool secondWheel) in new[] { ("00000001", (byte)0x01, false), ("00000002", (byte)0x02, true) })
+		foreach ((string id, byte address, bool second) in new[] { ("00000001", (byte)0x01, false), ("00000002", (byte)0x02, true) })
 		{
-			MbusFrame frame = Frames.Decode(Capture.DemoFrame(id, medium, secondWheel)).Frame;
+			MbusFrame frame = Frames.Decode(Capture.DemoFrame(id, address, second)).Frame;
 			Add(new(Records.Parse(frame), 2400, DateTimeOffset.UtcNow));
 		}
 		Status(L.T("DemoHint"));
@@ -602,7 +601,7 @@ public partial class MainWindow: Window
 		// The clipboard can be held by another process. In that case the user gets a notice
 		// instead of an error.
 		try { Clipboard.SetText(value); }
-		catch (System.Runtime.InteropServices.COMException) { Notice(L.T("ClipboardBusy")); }
+		catch (COMException) { Notice(L.T("ClipboardBusy")); }
 	}
 	void CopyPrimary(object s, RoutedEventArgs e) => Copy(Selected?.Primary);
 	void CopySecondary(object s, RoutedEventArgs e) => Copy(Selected?.Secondary);
